@@ -33,7 +33,17 @@ namespace WpfApp1
 
             HttpClient client = new HttpClient();
 
-            HttpResponseMessage response = await client.GetAsync("https://game-site.example/download/index.txt");
+            HttpResponseMessage response;
+            try
+            {
+                response = await client.GetAsync("https://game-site.example/download/index.txt");
+            } catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
+            {
+
+                Console.WriteLine("Failed to get version info. " + ex.Message);
+
+                return;
+            }
             if (!response.IsSuccessStatusCode)
             {
 
@@ -73,7 +83,21 @@ namespace WpfApp1
 
             HttpClient client = new HttpClient();
 
-            HttpResponseMessage response = await client.GetAsync(from);
+            HttpResponseMessage response;
+            try
+            {
+                response = await client.GetAsync(from);
+            } catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
+            {
+
+                progressWindow.ProgressText.Content = "失敗";
+
+                MessageBox.Show(progressWindow, "ゲームファイルのダウンロードに失敗しました。\n" + ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+
+                progressWindow.Close();
+
+                return;
+            }
             if (!response.IsSuccessStatusCode)
             {
 
@@ -196,6 +220,15 @@ namespace WpfApp1
             } catch
             {
 
+                File.Delete(to + @"\ゲーム開発部\Game\temp.zip");
+
+                progressWindow.ProgressText.Content = "失敗";
+
+                MessageBox.Show(progressWindow, "ゲームファイルの解凍に失敗しました。\nもう一度インストールしてみてください。", "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+
+                progressWindow.Close();
+
+                return;
             }
 
             File.Delete(to + @"\ゲーム開発部\Game\temp.zip");
@@ -219,6 +252,11 @@ namespace WpfApp1
 
         private async void InstallButton_Click(object sender, RoutedEventArgs e)
         {
+            if (versionList == null || Versions.SelectedIndex < 0)
+            {
+                MessageBox.Show(this, "インストールするバージョンを選択してください。\n一覧が空の場合は「更新」を押してください。", "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             string gameURL = "https://game-site.example/download/Game-" + versionList[Versions.SelectedIndex] + ".zip";
             if (progressWindow != null)
             {
