@@ -278,11 +278,11 @@ namespace WpfApp1
 
         private void BrowseButton_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Forms.FolderBrowserDialog ofd = new System.Windows.Forms.FolderBrowserDialog();
-            ofd.SelectedPath = PathTextBox.Text;
-            if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            System.Windows.Forms.FolderBrowserDialog dialog = new System.Windows.Forms.FolderBrowserDialog();
+            dialog.SelectedPath = PathTextBox.Text;
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                PathTextBox.Text = ofd.SelectedPath;
+                PathTextBox.Text = dialog.SelectedPath;
             }
         }
 
